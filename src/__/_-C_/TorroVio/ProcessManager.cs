@@ -1,0 +1,3 @@
+namespace TorroVio.Services;
+
+public sealed record TunDeviceCleanupResult(int Found, int Removed, int Failed, string Message);
