@@ -3,7 +3,7 @@ using System.IO;
 
 namespace TorroVio;
 
-public static class BrandConfig
+public static partial class BrandConfig
 {
     public static string AppName => "PELVELOR";
     public static string HostName => "PELVELOR";

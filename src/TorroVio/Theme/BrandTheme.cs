@@ -2,13 +2,11 @@ using System.Windows.Media;
 
 namespace TorroVio;
 
-public static class BrandConfig
+public static partial class BrandConfig
 {
     public const string MainSlogan = "—国内高质量IP代理";
     public const string LoginSlogan = "安全 · 稳定 · 高速";
     public const string MainSubSlogan = "安全 · 高速 · 稳定";
-
-    public static string AppName => AppConfig.BrandName;
 
     public static string PrimaryColor => AppConfig.Theme.PrimaryColor;
     public static string PrimaryDarkColor => AppConfig.Theme.PrimaryDarkColor;

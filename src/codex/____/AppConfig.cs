@@ -170,6 +170,7 @@ public static class AppConfig
         public int EnableTechLog { get; init; }
         public int EnableDebugLog { get; init; } = 1;
         public int EnableNetworkSnapshot { get; init; }
+        public string? ServerBaseUrl { get; init; }
 
         public static RuntimeConfig Load()
         {
@@ -259,7 +260,7 @@ public static class AppConfig
         BrandTheme Theme
     );
 
-    public static string ServerBaseUrl => ActiveBrand.ServerBaseUrl.TrimEnd('/');
+    public static string ServerBaseUrl => (string.IsNullOrWhiteSpace(Runtime.ServerBaseUrl) ? ActiveBrand.ServerBaseUrl : Runtime.ServerBaseUrl).TrimEnd('/');
     public static string Version => "2026.1.52";
     public static string VersionDisplay => "v" + Version;
     public static string UserAgent => "TorroVio-PC/" + Version;

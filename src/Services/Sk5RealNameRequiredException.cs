@@ -1,0 +1,3 @@
+namespace TorroVio.Services;
+
+public class Sk5RealNameRequiredException(string message) : Exception(message);
