@@ -15,6 +15,7 @@ public static class TestEnvironment
     {
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("HOME", Home);
+        Backend.WriteConfig();
     }
 
     public static int FreePort()
