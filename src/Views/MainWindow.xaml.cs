@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
@@ -14,6 +15,15 @@ public partial class MainWindow : Window
     private readonly SettingsService _settings;
     private readonly TrayIconService _tray;
     private readonly DispatcherTimer _planTimer = new();
+    private readonly VpnService _vpn = new();
+    private readonly ObservableCollection<AreaListItem> _areas = [];
+    private readonly Dictionary<string, HashSet<int>> _dialledNodes = [];
+    private CancellationTokenSource? _areasCts;
+    private CancellationTokenSource? _heartbeatCts;
+    private Sk5CredentialPayload? _session;
+    private string? _clientId;
+    private string? _exitIp;
+    private string? _exitLocation;
     private UserInfo _userInfo;
     private string _username;
     private string _password;
@@ -36,6 +46,8 @@ public partial class MainWindow : Window
         _planTimer.Tick += async (_, _) => await RefreshSk5PlanAsync();
         TxtAppName.Text = BrandConfig.AppName;
         TxtVersion.Text = AppConfig.VersionDisplay;
+        AreaList.ItemsSource = _areas;
+        _vpn.Exited += (_, _) => Dispatcher.InvokeAsync(() => OnConnectionLostAsync("连接组件意外退出"));
         ShowAccount();
         Loaded += MainWindow_Loaded;
     }
@@ -53,11 +65,227 @@ public partial class MainWindow : Window
         await LoadBannerAsync();
     }
 
+    private async Task LoadAreasAsync()
+    {
+        _areasCts?.Cancel();
+        var cts = _areasCts = new CancellationTokenSource();
+        BtnRefresh.IsEnabled = false;
+        TxtLineStatus.Text = "加载中...";
+        try
+        {
+            var (areas, _) = await _api.GetSk5AreasAsync(_token, cts.Token);
+            var items = areas.Select(area => new AreaItem { Area = area }).ToList();
+            _areas.Clear();
+            for (var i = 0; i < items.Count; i++)
+                _areas.Add(new AreaListItem { Item = items[i], Index = i + 1 });
+            TxtLineStatus.Text = $"共 {items.Count} 条线路";
+            await MeasureLatenciesAsync(items, cts.Token);
+        }
+        catch (OperationCanceledException) when (cts.IsCancellationRequested)
+        {
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error("Load SK5 areas failed", ex);
+            TxtLineStatus.Text = "线路加载失败：" + ex.Message;
+        }
+        finally
+        {
+            if (_areasCts == cts)
+                BtnRefresh.IsEnabled = true;
+        }
+    }
+
+    private static async Task MeasureLatenciesAsync(List<AreaItem> items, CancellationToken cancellationToken)
+    {
+        var probes = items.Select(item => new Area { Sk5Host = item.Area.Sk5Host, Sk5Port = item.Area.Sk5Port }).ToList();
+        await ApiService.MeasureAreaLatenciesAsync(probes, cancellationToken);
+        for (var i = 0; i < items.Count; i++)
+            items[i].UpdatePing(probes[i].Ping);
+    }
+
+    private async void BtnRefresh_Click(object sender, RoutedEventArgs e)
+    {
+        AppLogger.Operation("刷新线路列表。");
+        await LoadAreasAsync();
+    }
+
+    private async void BtnConnect_Click(object sender, RoutedEventArgs e)
+    {
+        if (_vpn.Status == VpnStatus.Connected)
+        {
+            AppLogger.Operation("用户点击断开。");
+            await DisconnectAsync();
+            return;
+        }
+
+        if (AreaList.SelectedItem is not AreaListItem selected)
+        {
+            MessageBox.Show("请先选择一条线路。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+
+        AppLogger.Operation($"用户点击连接：{selected.DisplayName}。");
+        await ConnectAreaAsync(selected.Item);
+    }
+
+    private async Task<bool> ConnectAreaAsync(AreaItem area)
+    {
+        var key = AreaNodeSelector.BuildRandomScopeKey("sk5", area.IpType, area);
+        if (!_dialledNodes.TryGetValue(key, out var dialled))
+            _dialledNodes[key] = dialled = [];
+        if (!AreaNodeSelector.HasConnectableNode(area, dialled))
+            dialled.Clear();
+        var node = AreaNodeSelector.ResolveActualNode(area, dialled);
+        dialled.Add(node.NodeId);
+        return await DialAsync(node);
+    }
+
+    private async Task<bool> DialAsync(AreaItem node)
+    {
+        SetStatus(VpnStatus.Connecting);
+        try
+        {
+            _clientId ??= DeviceIdentityService.GetOrCreateClientId();
+            var session = await _api.RequestSk5CredentialAsync(node.NodeId, _token, _clientId)
+                ?? throw new InvalidOperationException("连接账号获取失败");
+            var result = await _vpn.ConnectAsync(session, _settings.Load().EnableUdpMode);
+            if (!result.Success)
+            {
+                AppLogger.Operation($"连接失败：{result.Message}（错误码 {result.ErrorCode}）。");
+                await _api.CloseSk5SessionAsync(_token, _clientId, session.SessionId);
+                SetStatus(VpnStatus.Disconnected);
+                MessageBox.Show("连接失败：" + result.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return false;
+            }
+
+            _session = session;
+            AppLogger.Operation($"连接成功：{node.DisplayName}。");
+            SetStatus(VpnStatus.Connected);
+            await ShowExitIpAsync(session.Node.Id);
+            StartHeartbeat(session);
+            return true;
+        }
+        catch (Sk5RealNameRequiredException ex)
+        {
+            AppLogger.Operation("连接失败：账号未实名认证。");
+            SetStatus(VpnStatus.Disconnected);
+            MessageBox.Show(ex.Message, "需要实名认证", MessageBoxButton.OK, MessageBoxImage.Information);
+            OpenPortal(AppConfig.Sk5RealNameUrl(_token));
+            return false;
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error("SK5 connect failed", ex);
+            AppLogger.Operation("连接失败：" + ex.Message);
+            SetStatus(VpnStatus.Disconnected);
+            MessageBox.Show("连接失败：" + ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
+    }
+
+    private async Task ShowExitIpAsync(int nodeId)
+    {
+        var info = await _api.GetSk5IpInfoDetailAsync(nodeId);
+        if (info.Success)
+        {
+            _exitIp = info.Ip;
+            _exitLocation = info.Location;
+            TxtExitIp.Text = $"出口IP：{info.Ip}  {info.Location}";
+            return;
+        }
+
+        TxtExitIp.Text = "出口IP：" + await _api.GetIpInfoAsync();
+    }
+
+    private void StartHeartbeat(Sk5CredentialPayload session)
+    {
+        _heartbeatCts?.Cancel();
+        _heartbeatCts = new CancellationTokenSource();
+        _ = HeartbeatLoopAsync(session, _heartbeatCts.Token);
+    }
+
+    private async Task HeartbeatLoopAsync(Sk5CredentialPayload session, CancellationToken cancellationToken)
+    {
+        var delay = _api.LastClientConfig?.HeartbeatInterval ?? AppConfig.Sk5HeartbeatIntervalSeconds;
+        var failures = 0;
+        while (!cancellationToken.IsCancellationRequested)
+        {
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(delay), cancellationToken);
+                var result = await _api.HeartbeatSk5Async(_token, _clientId!, session.SessionId, session.Node.Id, session.Node.Host, _exitIp, _exitLocation);
+                failures = 0;
+                delay = result.NextHeartbeatAfter;
+                if (!string.IsNullOrWhiteSpace(result.PlanExpireAt))
+                    TxtPlanExpire.Text = "到期：" + result.PlanExpireAt;
+            }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (Exception ex)
+            {
+                failures++;
+                AppLogger.Error($"SK5 heartbeat failed {failures}/3", ex);
+                if (failures >= 3 && !cancellationToken.IsCancellationRequested)
+                {
+                    await OnConnectionLostAsync("连续 3 次心跳失败：" + ex.Message);
+                    return;
+                }
+            }
+        }
+    }
+
+    private async Task OnConnectionLostAsync(string reason)
+    {
+        if (_session == null)
+            return;
+
+        AppLogger.Operation("连接已断开：" + reason);
+        await DisconnectAsync();
+        MessageBox.Show("连接已断开：" + reason, "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+    }
+
+    private async Task DisconnectAsync()
+    {
+        _heartbeatCts?.Cancel();
+        _heartbeatCts = null;
+        await _vpn.DisconnectAsync();
+        var session = _session;
+        _session = null;
+        _exitIp = null;
+        _exitLocation = null;
+        TxtExitIp.Text = "出口IP：-";
+        SetStatus(VpnStatus.Disconnected);
+        if (session != null)
+            await _api.CloseSk5SessionAsync(_token, _clientId!, session.SessionId);
+    }
+
+    private void SetStatus(VpnStatus status)
+    {
+        BtnConnect.IsEnabled = status != VpnStatus.Connecting;
+        BtnConnect.Content = status switch
+        {
+            VpnStatus.Connected => "断开",
+            VpnStatus.Connecting => "连接中...",
+            _ => "连接"
+        };
+        TxtConnStatus.Text = status switch
+        {
+            VpnStatus.Connected => "已连接",
+            VpnStatus.Connecting => "正在连接...",
+            _ => "未连接"
+        };
+        TxtStatus.Text = TxtConnStatus.Text;
+    }
+
     private async Task LoadAccountDetailsAsync()
     {
         var limit = await _api.GetSk5UserBandwidthLimitAsync(_token);
         TxtBandwidth.Text = limit > 0 ? $"{limit} Kbps" : "不限速";
         await RefreshSk5PlanAsync();
+        await LoadAreasAsync();
     }
 
     private void ShowAccount()
@@ -171,6 +399,7 @@ public partial class MainWindow : Window
             AppLogger.Operation("内嵌页面切换账号。");
             try
             {
+                await DisconnectAsync();
                 var resp = await _api.LoginAsync(account, password);
                 if (resp == null || !resp.IsSuccess || resp.Data == null)
                 {
@@ -222,13 +451,14 @@ public partial class MainWindow : Window
 
     public void ForceExitFromPortal() => ExitApplication();
 
-    private void ExitApplication()
+    private async void ExitApplication()
     {
         if (_exiting)
             return;
         _exiting = true;
         AppLogger.Operation("退出程序。");
         _planTimer.Stop();
+        await DisconnectAsync();
         _tray.Dispose();
         _portalWindow?.Close();
         Application.Current.Shutdown();
