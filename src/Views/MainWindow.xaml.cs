@@ -15,12 +15,16 @@ public partial class MainWindow : Window
     private readonly SettingsService _settings;
     private readonly TrayIconService _tray;
     private readonly DispatcherTimer _planTimer = new();
+    private readonly DispatcherTimer _switchTimer = new();
     private readonly VpnService _vpn = new();
     private readonly ObservableCollection<AreaListItem> _areas = [];
     private readonly Dictionary<string, HashSet<int>> _dialledNodes = [];
     private CancellationTokenSource? _areasCts;
     private CancellationTokenSource? _heartbeatCts;
     private Sk5CredentialPayload? _session;
+    private AreaItem? _sessionLine;
+    private AppSettings _options;
+    private bool _loadingOptions;
     private string? _clientId;
     private string? _exitIp;
     private string? _exitLocation;
@@ -44,6 +48,9 @@ public partial class MainWindow : Window
         _settings = settings;
         _tray = new TrayIconService(BrandConfig.AppName, ShowFromTray, ExitApplication);
         _planTimer.Tick += async (_, _) => await RefreshSk5PlanAsync();
+        _switchTimer.Tick += async (_, _) => await SwitchMixedNodeAsync();
+        _options = settings.Load();
+        LoadOptions();
         TxtAppName.Text = BrandConfig.AppName;
         TxtVersion.Text = AppConfig.VersionDisplay;
         AreaList.ItemsSource = _areas;
@@ -75,9 +82,7 @@ public partial class MainWindow : Window
         {
             var (areas, _) = await _api.GetSk5AreasAsync(_token, cts.Token);
             var items = areas.Select(area => new AreaItem { Area = area }).ToList();
-            _areas.Clear();
-            for (var i = 0; i < items.Count; i++)
-                _areas.Add(new AreaListItem { Item = items[i], Index = i + 1 });
+            ShowAreas(items);
             TxtLineStatus.Text = $"共 {items.Count} 条线路";
             await MeasureLatenciesAsync(items, cts.Token);
         }
@@ -96,6 +101,18 @@ public partial class MainWindow : Window
         }
     }
 
+    private void ShowAreas(List<AreaItem> items)
+    {
+        _areas.Clear();
+        for (var i = 0; i < items.Count; i++)
+            _areas.Add(new AreaListItem { Item = items[i], Index = i + 1, IsMixed = _options.MixedMode });
+        var last = _areas.FirstOrDefault(a => a.Item.Address == _options.LastSelectedArea);
+        if (last == null)
+            return;
+        AreaList.SelectedItem = last;
+        AreaList.ScrollIntoView(last);
+    }
+
     private static async Task MeasureLatenciesAsync(List<AreaItem> items, CancellationToken cancellationToken)
     {
         var probes = items.Select(item => new Area { Sk5Host = item.Area.Sk5Host, Sk5Port = item.Area.Sk5Port }).ToList();
@@ -110,6 +127,67 @@ public partial class MainWindow : Window
         await LoadAreasAsync();
     }
 
+    private void AreaList_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (AreaList.SelectedItem is not AreaListItem selected || selected.Item.Address == _options.LastSelectedArea)
+            return;
+        SaveOptions(s => s.LastSelectedArea = selected.Item.Address);
+    }
+
+    private void LoadOptions()
+    {
+        _loadingOptions = true;
+        ChkMixedMode.IsChecked = _options.MixedMode;
+        ChkMixedAutoSwitch.IsChecked = _options.MixedAutoSwitch;
+        TxtMixedInterval.Text = _options.MixedDialIntervalSeconds.ToString();
+        ChkClearIECache.IsChecked = _options.ClearIECacheOnConnect;
+        ChkMinimizeOnConnect.IsChecked = _options.MinimizeOnConnect;
+        ChkEnableUdp.IsChecked = _options.EnableUdpMode;
+        ChkDisableNetwork.IsChecked = _options.DisableNetworkOnDisconnect;
+        ChkAutoReconnect.IsChecked = _options.AutoReconnect;
+        TxtReconnectAttempts.Text = _options.ReconnectAttempts.ToString();
+        TxtKillProcesses.Text = string.Join(",", _options.KillProcesses);
+        _loadingOptions = false;
+    }
+
+    private void Option_Changed(object sender, RoutedEventArgs e)
+    {
+        if (_loadingOptions)
+            return;
+
+        var mixedChanged = _options.MixedMode != (ChkMixedMode.IsChecked == true);
+        SaveOptions(s =>
+        {
+            s.MixedMode = ChkMixedMode.IsChecked == true;
+            s.MixedAutoSwitch = ChkMixedAutoSwitch.IsChecked == true;
+            s.MixedDialIntervalSeconds = int.TryParse(TxtMixedInterval.Text.Trim(), out var interval) ? interval : s.MixedDialIntervalSeconds;
+            s.ClearIECacheOnConnect = ChkClearIECache.IsChecked == true;
+            s.MinimizeOnConnect = ChkMinimizeOnConnect.IsChecked == true;
+            s.EnableUdpMode = ChkEnableUdp.IsChecked == true;
+            s.DisableNetworkOnDisconnect = ChkDisableNetwork.IsChecked == true;
+            s.AutoReconnect = ChkAutoReconnect.IsChecked == true;
+            s.ReconnectAttempts = int.TryParse(TxtReconnectAttempts.Text.Trim(), out var attempts) ? attempts : s.ReconnectAttempts;
+            s.KillProcesses = TxtKillProcesses.Text.Split([',', '，'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+        });
+        LoadOptions();
+        if (mixedChanged)
+        {
+            AppLogger.Operation(_options.MixedMode ? "开启混合模式。" : "关闭混合模式。");
+            ShowAreas(_areas.Select(a => a.Item).ToList());
+        }
+
+        if (_session != null)
+            StartMixedSwitchTimer();
+    }
+
+    private void SaveOptions(Action<AppSettings> change)
+    {
+        var settings = _settings.Load();
+        change(settings);
+        _settings.Save(settings);
+        _options = settings;
+    }
+
     private async void BtnConnect_Click(object sender, RoutedEventArgs e)
     {
         if (_vpn.Status == VpnStatus.Connected)
@@ -119,14 +197,68 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (AreaList.SelectedItem is not AreaListItem selected)
+        bool connected;
+        if (_options.MixedMode)
         {
-            MessageBox.Show("请先选择一条线路。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
-            return;
+            if (!_areas.Any(a => a.Item.IsSelected))
+            {
+                MessageBox.Show("混合模式下请先勾选线路。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            AppLogger.Operation("用户点击连接：混合模式。");
+            connected = await DialMixedAsync(true);
+        }
+        else
+        {
+            if (AreaList.SelectedItem is not AreaListItem selected)
+            {
+                MessageBox.Show("请先选择一条线路。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            AppLogger.Operation($"用户点击连接：{selected.DisplayName}。");
+            connected = await ConnectAreaAsync(selected.Item);
         }
 
-        AppLogger.Operation($"用户点击连接：{selected.DisplayName}。");
-        await ConnectAreaAsync(selected.Item);
+        if (connected && _options.MinimizeOnConnect)
+            HideToTray();
+    }
+
+    private async Task<bool> DialMixedAsync(bool showErrors)
+    {
+        var exclude = _session != null ? new HashSet<int> { _session.Node.Id } : [];
+        var candidates = AreaNodeSelector.ExpandActualNodeAreas(_areas.Where(a => a.Item.IsSelected).Select(a => a.Item), exclude);
+        if (candidates.Count == 0)
+        {
+            if (showErrors)
+                MessageBox.Show("勾选的线路中没有可连接的节点。", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
+            return false;
+        }
+
+        var node = candidates[Random.Shared.Next(candidates.Count)];
+        await DisconnectAsync();
+        return await DialAsync(node, node, showErrors);
+    }
+
+    private async Task SwitchMixedNodeAsync()
+    {
+        if (_session == null || !_options.MixedMode)
+            return;
+        AppLogger.Operation("混合模式自动切换线路。");
+        await DialMixedAsync(false);
+    }
+
+    private void StartMixedSwitchTimer()
+    {
+        _switchTimer.Stop();
+        if (!_options.MixedMode || !_options.MixedAutoSwitch)
+            return;
+        var seconds = _options.MixedDialIntervalSeconds > 0
+            ? _options.MixedDialIntervalSeconds
+            : _api.LastClientConfig?.DefaultDialInterval ?? AppConfig.DefaultDialIntervalSeconds;
+        _switchTimer.Interval = TimeSpan.FromSeconds(seconds);
+        _switchTimer.Start();
     }
 
     private async Task<bool> ConnectAreaAsync(AreaItem area)
@@ -138,40 +270,52 @@ public partial class MainWindow : Window
             dialled.Clear();
         var node = AreaNodeSelector.ResolveActualNode(area, dialled);
         dialled.Add(node.NodeId);
-        return await DialAsync(node);
+        return await DialAsync(area, node, true);
     }
 
-    private async Task<bool> DialAsync(AreaItem node)
+    private async Task<bool> DialAsync(AreaItem line, AreaItem node, bool showErrors)
     {
         SetStatus(VpnStatus.Connecting);
+        foreach (var processName in _options.KillProcesses)
+            ClientCleanupService.KillProcess(processName);
+        if (_options.ClearIECacheOnConnect)
+            ClientCleanupService.ClearIECache();
+        await NetworkDiagnostics.LogSnapshotAsync("before-connect");
         try
         {
             _clientId ??= DeviceIdentityService.GetOrCreateClientId();
             var session = await _api.RequestSk5CredentialAsync(node.NodeId, _token, _clientId)
                 ?? throw new InvalidOperationException("连接账号获取失败");
-            var result = await _vpn.ConnectAsync(session, _settings.Load().EnableUdpMode);
+            var result = await _vpn.ConnectAsync(session, _options.EnableUdpMode);
+            await NetworkDiagnostics.LogSnapshotAsync("after-connect");
             if (!result.Success)
             {
                 AppLogger.Operation($"连接失败：{result.Message}（错误码 {result.ErrorCode}）。");
                 await _api.CloseSk5SessionAsync(_token, _clientId, session.SessionId);
                 SetStatus(VpnStatus.Disconnected);
-                MessageBox.Show("连接失败：" + result.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+                if (showErrors)
+                    MessageBox.Show("连接失败：" + result.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return false;
             }
 
             _session = session;
+            _sessionLine = line;
             AppLogger.Operation($"连接成功：{node.DisplayName}。");
             SetStatus(VpnStatus.Connected);
             await ShowExitIpAsync(session.Node.Id);
             StartHeartbeat(session);
+            StartMixedSwitchTimer();
             return true;
         }
         catch (Sk5RealNameRequiredException ex)
         {
             AppLogger.Operation("连接失败：账号未实名认证。");
             SetStatus(VpnStatus.Disconnected);
-            MessageBox.Show(ex.Message, "需要实名认证", MessageBoxButton.OK, MessageBoxImage.Information);
-            OpenPortal(AppConfig.Sk5RealNameUrl(_token));
+            if (showErrors)
+            {
+                MessageBox.Show(ex.Message, "需要实名认证", MessageBoxButton.OK, MessageBoxImage.Information);
+                OpenPortal(AppConfig.Sk5RealNameUrl(_token));
+            }
             return false;
         }
         catch (Exception ex)
@@ -179,7 +323,8 @@ public partial class MainWindow : Window
             AppLogger.Error("SK5 connect failed", ex);
             AppLogger.Operation("连接失败：" + ex.Message);
             SetStatus(VpnStatus.Disconnected);
-            MessageBox.Show("连接失败：" + ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+            if (showErrors)
+                MessageBox.Show("连接失败：" + ex.Message, "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
             return false;
         }
     }
@@ -243,7 +388,30 @@ public partial class MainWindow : Window
             return;
 
         AppLogger.Operation("连接已断开：" + reason);
+        var failedNodeId = _session.Node.Id;
+        var line = _sessionLine;
         await DisconnectAsync();
+        if (_options.AutoReconnect && line != null)
+        {
+            for (var attempt = 1; attempt <= _options.ReconnectAttempts; attempt++)
+            {
+                AppLogger.Operation($"自动重连：第 {attempt}/{_options.ReconnectAttempts} 次。");
+                var node = AreaNodeSelector.ResolveActualNode(line, AreaNodeSelector.HasConnectableNode(line, failedNodeId) ? failedNodeId : null);
+                if (await DialAsync(line, node, false))
+                    return;
+            }
+        }
+
+        if (_options.DisableNetworkOnDisconnect)
+        {
+            var killSwitch = await NetworkAdapterKillSwitchService.DisableActivePhysicalAdaptersAsync();
+            MessageBox.Show(killSwitch.Success
+                    ? $"连接已断开：{reason}\n已禁用网卡：{killSwitch.Message}"
+                    : $"连接已断开：{reason}\n禁用网卡失败：{killSwitch.Message}",
+                "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
         MessageBox.Show("连接已断开：" + reason, "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
@@ -251,15 +419,19 @@ public partial class MainWindow : Window
     {
         _heartbeatCts?.Cancel();
         _heartbeatCts = null;
+        _switchTimer.Stop();
         await _vpn.DisconnectAsync();
         var session = _session;
         _session = null;
+        _sessionLine = null;
         _exitIp = null;
         _exitLocation = null;
         TxtExitIp.Text = "出口IP：-";
         SetStatus(VpnStatus.Disconnected);
-        if (session != null)
-            await _api.CloseSk5SessionAsync(_token, _clientId!, session.SessionId);
+        if (session == null)
+            return;
+        await _api.CloseSk5SessionAsync(_token, _clientId!, session.SessionId);
+        await NetworkDiagnostics.LogSnapshotAsync("after-disconnect");
     }
 
     private void SetStatus(VpnStatus status)

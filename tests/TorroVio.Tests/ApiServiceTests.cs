@@ -27,7 +27,7 @@ public class ApiServiceTests
         await Backend.EnsureStartedAsync();
         var api = new ApiService();
         var name = "plan" + Random.Shared.Next(100000, 999999);
-        await RegisterAsync(name, "pw123456");
+        await Backend.RegisterAsync(name, "pw123456");
         var token = (await api.LoginAsync(name, "pw123456"))!.Data!.Token!;
 
         Assert.Null(await api.GetSk5PlanSummaryAsync(token));
@@ -69,22 +69,5 @@ public class ApiServiceTests
 
         await Backend.EnsureStartedAsync();
         Assert.Null(await AppUpdateService.CheckAsync());
-    }
-
-    internal static async Task RegisterAsync(string username, string password)
-    {
-        var cookies = new System.Net.CookieContainer();
-        using var client = new HttpClient(new HttpClientHandler { CookieContainer = cookies });
-        await client.GetByteArrayAsync(AppConfig.CaptchaUrl);
-        var code = await client.GetStringAsync(Backend.BaseUrl + "/test-only/captcha-code");
-        var response = await client.PostAsync(AppConfig.RegisterUrl, new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["username"] = username,
-            ["password"] = password,
-            ["confirmPassword"] = password,
-            ["phone"] = "13900000000",
-            ["captcha"] = code
-        }));
-        Assert.Contains("\"code\":200", await response.Content.ReadAsStringAsync());
     }
 }

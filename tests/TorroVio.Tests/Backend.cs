@@ -81,4 +81,22 @@ public static class Backend
         var response = await client.PostAsync(BaseUrl + "/test-only/grant-plan", new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = username }));
         response.EnsureSuccessStatusCode();
     }
+
+    public static async Task RegisterAsync(string username, string password)
+    {
+        await EnsureStartedAsync();
+        var cookies = new System.Net.CookieContainer();
+        using var client = new HttpClient(new HttpClientHandler { CookieContainer = cookies });
+        await client.GetByteArrayAsync(AppConfig.CaptchaUrl);
+        var code = await client.GetStringAsync(BaseUrl + "/test-only/captcha-code");
+        var response = await client.PostAsync(AppConfig.RegisterUrl, new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["username"] = username,
+            ["password"] = password,
+            ["confirmPassword"] = password,
+            ["phone"] = "13900000000",
+            ["captcha"] = code
+        }));
+        Assert.Contains("\"code\":200", await response.Content.ReadAsStringAsync());
+    }
 }

@@ -39,7 +39,7 @@ public class Sk5Tests
     public async Task CredentialIsDecryptedOnlyWithAPlanAndRealName()
     {
         var name = "nrn" + Random.Shared.Next(100000, 999999);
-        await ApiServiceTests.RegisterAsync(name, "pw123456");
+        await Backend.RegisterAsync(name, "pw123456");
         var (other, otherToken) = await Backend.LoginAsync(name, "pw123456");
         var noPlan = await Assert.ThrowsAsync<InvalidOperationException>(() => other.RequestSk5CredentialAsync(101, otherToken, "whale_sk5_other"));
         Assert.Contains("套餐", noPlan.Message);
