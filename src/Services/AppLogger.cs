@@ -4,7 +4,7 @@ public static class AppLogger
 {
     private static readonly object Gate = new();
 
-    public static string LogDirectory => Path.Combine(SettingsService.DataDirectory, "logs");
+    private static string LogDirectory => Path.Combine(SettingsService.DataDirectory, "logs");
 
     public static void InitializeForProcess()
     {

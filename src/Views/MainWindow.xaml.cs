@@ -24,7 +24,6 @@ public partial class MainWindow : Window
     private Sk5CredentialPayload? _session;
     private AreaItem? _sessionLine;
     private AppSettings _options;
-    private bool _loadingOptions;
     private string? _clientId;
     private string? _exitIp;
     private string? _exitLocation;
@@ -136,7 +135,6 @@ public partial class MainWindow : Window
 
     private void LoadOptions()
     {
-        _loadingOptions = true;
         ChkMixedMode.IsChecked = _options.MixedMode;
         ChkMixedAutoSwitch.IsChecked = _options.MixedAutoSwitch;
         TxtMixedInterval.Text = _options.MixedDialIntervalSeconds.ToString();
@@ -147,14 +145,10 @@ public partial class MainWindow : Window
         ChkAutoReconnect.IsChecked = _options.AutoReconnect;
         TxtReconnectAttempts.Text = _options.ReconnectAttempts.ToString();
         TxtKillProcesses.Text = string.Join(",", _options.KillProcesses);
-        _loadingOptions = false;
     }
 
     private void Option_Changed(object sender, RoutedEventArgs e)
     {
-        if (_loadingOptions)
-            return;
-
         var mixedChanged = _options.MixedMode != (ChkMixedMode.IsChecked == true);
         SaveOptions(s =>
         {
