@@ -35,6 +35,7 @@ public partial class App : Application
         var update = await AppUpdateService.CheckAsync();
         if (update != null)
         {
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             var updateWindow = new UpdateDownloadWindow(update);
             if (updateWindow.ShowDialog() == true && !string.IsNullOrWhiteSpace(updateWindow.InstallerPath))
             {
@@ -70,6 +71,7 @@ public partial class App : Application
 
         LoginWindow loginWindow = new LoginWindow();
         loginWindow.Show();
+        ShutdownMode = ShutdownMode.OnLastWindowClose;
     }
 
     protected override void OnExit(ExitEventArgs e)
