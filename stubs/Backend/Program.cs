@@ -264,7 +264,7 @@ app.MapGet("/qqip/index.php", (HttpContext context) =>
 });
 
 app.MapGet("/qqip/adv.json", (HttpRequest request) =>
-    Results.Json(new[] { new { img = $"{BaseUrl(request)}/qqip/banner.png", url = $"{BaseUrl(request)}/pc_client/sk5_buy.php" } }));
+    Results.Json(new[] { new { img = $"{BaseUrl(request)}/qqip/banner.png", url = $"{BaseUrl(request)}/user/forgot_password.php" } }));
 app.MapGet("/qqip/banner.png", () => Results.File(Png.Banner(480, 120), "image/png"));
 
 app.MapGet("/qqip/win-update.json", (HttpRequest request) => string.IsNullOrEmpty(updateVersion)
