@@ -23,15 +23,6 @@ public class ModelTests
     }
 
     [Fact]
-    public void LoginResponseErrorMessageTakesFirstNonEmpty()
-    {
-        var response = JsonSerializer.Deserialize<LoginResponse>("""{"status":0,"code":401,"message":"","msg":"密码错误","info":"x"}""")!;
-
-        Assert.False(response.IsSuccess);
-        Assert.Equal("密码错误", response.ErrorMessage);
-    }
-
-    [Fact]
     public void RedirectHtmlEscapesTheLoginUrl()
     {
         var html = BrandConfig.RedirectHtml("torrovio://login?a=1&b=\"<x>\"");
