@@ -64,7 +64,7 @@ public class Area
                        .Replace("大带宽", "自营")
                        .Replace("大宽度", "自营");
             return System.Text.RegularExpressions.Regex.Replace(
-                name, @"(\d)$", m => ((char)('A' + int.Parse(m.Value) - 1)).ToString());
+                name, @"\d+$", m => int.TryParse(m.Value, out var n) && n is >= 1 and <= 26 ? ((char)('A' + n - 1)).ToString() : m.Value);
         }
     }
 
