@@ -43,7 +43,7 @@ public partial class LoginWindow : Window
     private async void BtnLogin_Click(object sender, RoutedEventArgs e) => await DoLogin();
     private async void Input_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter) await DoLogin();
+        if (e.Key == Key.Enter && BtnLogin.IsEnabled) await DoLogin();
     }
 
     private async System.Threading.Tasks.Task DoLogin()
