@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -14,6 +15,7 @@ public sealed record NetworkAdapterKillSwitchResult(bool Success, string Message
 public static class NetworkAdapterKillSwitchService
 {
     private static readonly TimeSpan CommandTimeout = TimeSpan.FromSeconds(30);
+    private static readonly Encoding ConsoleEncoding = CodePagesEncodingProvider.Instance.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage) ?? Encoding.UTF8;
 
     public static async Task<NetworkAdapterKillSwitchResult> DisableActivePhysicalAdaptersAsync()
     {
@@ -211,8 +213,8 @@ public static class NetworkAdapterKillSwitchService
             UseShellExecute = false,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
-            StandardOutputEncoding = Encoding.UTF8,
-            StandardErrorEncoding = Encoding.UTF8
+            StandardOutputEncoding = ConsoleEncoding,
+            StandardErrorEncoding = ConsoleEncoding
         };
         foreach (var argument in arguments)
         {
