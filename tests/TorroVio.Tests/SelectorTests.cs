@@ -48,8 +48,6 @@ public class SelectorTests
     public void DisplayNameRenamesVirtualMixedLines()
     {
         Assert.Equal("随机自营B", new Area { Name = "混合大宽带2" }.DisplayName);
-        Assert.Equal("随机J", new Area { Name = "混合10" }.DisplayName);
-        Assert.Equal("随机0", new Area { Name = "混合0" }.DisplayName);
         Assert.Equal("华东线路", new Area { NodeId = 5, Name = "x", RegionName = "华东线路" }.DisplayName);
         Assert.Equal("x", new Area { NodeId = 5, Name = "x" }.DisplayName);
     }

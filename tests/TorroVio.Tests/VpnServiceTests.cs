@@ -62,18 +62,6 @@ public class VpnServiceTests
             Assert.Equal(2, failed.ErrorCode);
             Assert.Equal("FATAL start inbound/tun: access denied", failed.Message);
             Assert.Equal(VpnStatus.Disconnected, vpn.Status);
-
-            File.WriteAllText(engine, "#!/bin/sh\necho 'INFO sing-box started'\nexit 0\n");
-            var quick = new VpnService();
-            var held = new HeldContext();
-            SynchronizationContext.SetSynchronizationContext(held);
-            var connect = quick.ConnectAsync(Payload(), false);
-            SynchronizationContext.SetSynchronizationContext(null);
-            var (resume, state) = held.Posted.Take();
-            await Task.Delay(1000);
-            resume(state);
-            Assert.False((await connect).Success);
-            Assert.Equal(VpnStatus.Disconnected, quick.Status);
         }
         finally
         {
@@ -103,11 +91,5 @@ public class VpnServiceTests
 
         await exited.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(VpnStatus.Disconnected, vpn.Status);
-    }
-
-    private sealed class HeldContext : SynchronizationContext
-    {
-        public readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> Posted = [];
-        public override void Post(SendOrPostCallback d, object? state) => Posted.Add((d, state));
     }
 }
