@@ -11,13 +11,13 @@ public class AppSettings
     public bool RememberPassword { get; set; }
     public bool MixedMode { get; set; }
     public bool MixedAutoSwitch { get; set; }
-    public int MixedDialIntervalSeconds { get; set; } = 30;
+    public int MixedDialIntervalSeconds { get; set; } = AppConfig.DefaultDialIntervalSeconds;
     public bool ClearIECacheOnConnect { get; set; }
     public bool MinimizeOnConnect { get; set; }
     public bool EnableUdpMode { get; set; }
     public bool DisableNetworkOnDisconnect { get; set; }
     public bool AutoReconnect { get; set; }
-    public int ReconnectAttempts { get; set; } = 10;
+    public int ReconnectAttempts { get; set; } = AppConfig.DefaultReconnectAttempts;
     public List<string> KillProcesses { get; set; } = [];
     public string? LastSelectedArea { get; set; }
 }

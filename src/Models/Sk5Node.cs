@@ -79,18 +79,18 @@ public class EncryptedPacket
 public class Sk5ClientConfig
 {
     [JsonPropertyName("heartbeat_interval")]
-    public int HeartbeatInterval { get; set; } = 15;
+    public int HeartbeatInterval { get; set; } = AppConfig.Sk5HeartbeatIntervalSeconds;
 
     [JsonPropertyName("plan_check_interval")]
-    public int PlanCheckInterval { get; set; } = 30;
+    public int PlanCheckInterval { get; set; } = AppConfig.Sk5PlanCheckIntervalSeconds;
 
     [JsonPropertyName("default_dial_interval")]
-    public int DefaultDialInterval { get; set; } = 30;
+    public int DefaultDialInterval { get; set; } = AppConfig.DefaultDialIntervalSeconds;
 }
 
 public class Sk5HeartbeatResult
 {
-    public int NextHeartbeatAfter { get; set; } = 15;
+    public int NextHeartbeatAfter { get; set; } = AppConfig.Sk5HeartbeatIntervalSeconds;
     public string? PlanExpireAt { get; set; }
 }
 

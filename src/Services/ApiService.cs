@@ -20,7 +20,7 @@ public class ApiService
 
     static ApiService()
     {
-        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
+        _http = new HttpClient { Timeout = TimeSpan.FromSeconds(AppConfig.HttpTimeoutSeconds) };
         _http.DefaultRequestHeaders.Accept.Clear();
         _http.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
         _http.DefaultRequestHeaders.UserAgent.ParseAdd(AppConfig.UserAgent);
@@ -127,7 +127,7 @@ public class ApiService
     {
         var options = new ParallelOptions
         {
-            MaxDegreeOfParallelism = 8,
+            MaxDegreeOfParallelism = AppConfig.Sk5LatencyProbeConcurrency,
             CancellationToken = cancellationToken
         };
 
@@ -346,7 +346,7 @@ public class ApiService
         var planExpireAt = root?["data"]?["plan_expire_at"]?.GetValue<string>();
         UpdateClientConfig(root?["data"]);
         var nextHeartbeatAfter = root?["data"]?["next_heartbeat_after"]?.GetValue<int?>()
-                                 ?? LastClientConfig?.HeartbeatInterval ?? 15;
+                                 ?? LastClientConfig?.HeartbeatInterval ?? AppConfig.Sk5HeartbeatIntervalSeconds;
         if (!string.IsNullOrWhiteSpace(planExpireAt))
         {
             LastSk5Plan ??= new Sk5PlanInfo { PlanName = "动态IP套餐" };
@@ -373,7 +373,7 @@ public class ApiService
             PooledConnectionLifetime = TimeSpan.Zero,
             PooledConnectionIdleTimeout = TimeSpan.Zero
         };
-        using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(timeoutSeconds ?? 12) };
+        using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(timeoutSeconds ?? AppConfig.HttpTimeoutSeconds) };
         client.DefaultRequestHeaders.Accept.Clear();
         client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
         client.DefaultRequestHeaders.UserAgent.ParseAdd(AppConfig.UserAgent);
@@ -401,9 +401,9 @@ public class ApiService
     {
         return new Sk5ClientConfig
         {
-            HeartbeatInterval = Math.Max(1, config?.HeartbeatInterval ?? 15),
-            PlanCheckInterval = Math.Max(1, config?.PlanCheckInterval ?? 30),
-            DefaultDialInterval = Math.Max(1, config?.DefaultDialInterval ?? 30)
+            HeartbeatInterval = Math.Max(1, config?.HeartbeatInterval ?? AppConfig.Sk5HeartbeatIntervalSeconds),
+            PlanCheckInterval = Math.Max(1, config?.PlanCheckInterval ?? AppConfig.Sk5PlanCheckIntervalSeconds),
+            DefaultDialInterval = Math.Max(1, config?.DefaultDialInterval ?? AppConfig.DefaultDialIntervalSeconds)
         };
     }
 
@@ -514,7 +514,7 @@ public class ApiService
                 PooledConnectionIdleTimeout = TimeSpan.Zero
             };
             using var client = new HttpClient(handler);
-            client.Timeout = TimeSpan.FromSeconds(12);
+            client.Timeout = TimeSpan.FromSeconds(AppConfig.HttpTimeoutSeconds);
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
             client.DefaultRequestHeaders.UserAgent.ParseAdd(AppConfig.UserAgent);

@@ -13,7 +13,7 @@ public partial class PortalWindow : Window
 {
     private readonly string _homeUrl;
     private readonly MainWindow _mainWindow;
-    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(12) };
+    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(AppConfig.HttpTimeoutSeconds) };
 
     public PortalWindow(string homeUrl, MainWindow mainWindow)
     {

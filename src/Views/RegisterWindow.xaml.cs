@@ -24,7 +24,7 @@ public partial class RegisterWindow : Window
             CookieContainer = _cookies,
             UseCookies = true
         };
-        _http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(12) };
+        _http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(AppConfig.HttpTimeoutSeconds) };
 
         Loaded += async (_, _) => await RefreshCaptchaAsync();
     }
