@@ -1,4 +1,5 @@
-using System.Text.Json.Serialization;using System.Collections.Generic;
+using System.Text.Json.Serialization;
+using System.Collections.Generic;
 
 namespace TorroVio.Models;
 

@@ -440,13 +440,13 @@ public class ApiService
                     return;
                 }
                 lastMessage = root?["message"]?.GetValue<string>() ?? $"http={(int)response.StatusCode}, code={code}";
-                AppLogger.Error($"SK5 close session business failed session={sessionId}, attempt={attempt}/{3}, message={lastMessage}");
+                AppLogger.Error($"SK5 close session business failed session={sessionId}, attempt={attempt}/3, message={lastMessage}");
             }
             catch (Exception ex)
             {
                 lastException = ex;
                 lastMessage = ex.Message;
-                AppLogger.Error($"SK5 close session failed session={sessionId}, attempt={attempt}/{3}", ex);
+                AppLogger.Error($"SK5 close session failed session={sessionId}, attempt={attempt}/3", ex);
             }
 
             if (attempt < 3)

@@ -77,7 +77,7 @@ public static class AreaNodeSelector
             }
         }
 
-        return result.ToList();
+        return result;
     }
 
     public static string BuildRandomScopeKey(string prefix, int ipType, AreaItem area)
